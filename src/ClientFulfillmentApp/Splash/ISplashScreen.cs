@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace Torritix.Evrovex.ClientFulfillmentApp.Splash
+namespace Torritix.ClientFulfillmentApp.Splash
 {
     /// <summary>
     /// Main calls Dispose several times in one run, so implementations must allow repeated calls.
