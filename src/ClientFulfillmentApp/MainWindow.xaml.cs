@@ -22,6 +22,7 @@ using Torritix.Core.DawsClient;
 using Microsoft.Win32;
 using Torritix.NamedPipe;
 using Notifications;
+using H.NotifyIcon;
 using Timer = System.Threading.Timer;
 
 namespace Torritix.ClientFulfillmentApp
@@ -513,7 +514,7 @@ namespace Torritix.ClientFulfillmentApp
 			string settingValue = RegistryHelper.GetSetting(k.ConfigKey.UserAgreedToStartDownloading, "0");
 			var userChoice = EnumHelper.FromValue<UserDownloadChoice, int>(int.Parse(settingValue), UserDownloadChoice.None);
 
-			if (userChoice != UserDownloadChoice.StartDownloading)
+			if (userChoice != UserDownloadChoice.UserAgreed)
 			{
 				Hide();
 
@@ -534,7 +535,7 @@ namespace Torritix.ClientFulfillmentApp
 				// acting on it.
 				PipeServiceClient.SetUserDownloadChoice(userChoice);
 
-				if (userChoice == UserDownloadChoice.StartDownloading)
+				if (userChoice == UserDownloadChoice.UserAgreed)
 				{
 					sLog.Info("User agreed to start downloading.");
 					ShowWindow();

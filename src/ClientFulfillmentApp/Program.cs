@@ -132,7 +132,7 @@ namespace Torritix.ClientFulfillmentApp
                         Log.InfoFormat("PipeServiceClient.AppState: {0}", PipeServiceClient.AppState);
                         // Polls once per second for up to 180 seconds. A service still
                         // initializing after that ends the app.
-                        while (PipeServiceClient.AppState == k.AppState.Initializing)
+                        while (PipeServiceClient.AppState == AppState.Initializing)
                         {
                             timeoutCounter += 1;
 

@@ -20,9 +20,9 @@ namespace Torritix.ClientFulfillmentApp
         {
             NamedPipe.PipeServiceClient.SetAppSetting(Core.k.ConfigKey.EntitlementServiceUrl, EntitlementServiceUrlTextBox.Text);
             // IsChecked is nullable. Only an explicit true counts as consent, so an unchecked or
-            // indeterminate box saves Denied.
+            // indeterminate box saves UserDoesNotWantDownload.
             bool? agreed = AgreedToStartDownloadingCheckbox.IsChecked;
-            NamedPipe.PipeServiceClient.SetUserDownloadChoice((agreed == true) ? UserDownloadChoice.Allowed : UserDownloadChoice.Denied );
+            NamedPipe.PipeServiceClient.SetUserDownloadChoice((agreed == true) ? UserDownloadChoice.UserAgreed : UserDownloadChoice.UserDoesNotWantDownload );
         }
 
         void LoadPrefsIntoUI()

@@ -7,6 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Torritix.NamedPipe;
 using Torritix.Core;
+using H.NotifyIcon;
 using Torritix.CDA.DigitalFulfillment.Contracts;
 
 namespace Torritix.ClientFulfillmentApp

@@ -93,7 +93,7 @@ namespace Torritix.Stubs.DeliveryService
                 callbacks.Add(callback);
             }
             Console.WriteLine("Tray app registered.");
-            ThreadPool.QueueUserWorkItem(state => Ping(callback));
+            Ping(callback);
         }
 
         public AppState GetAppState()
@@ -378,6 +378,10 @@ namespace Torritix.Stubs.DeliveryService
 
         #region Callbacks
 
+        /// <summary>
+        /// Pings from within Register, while the tray app waits on it: its answer is then the
+        /// only message that can come in on that channel.
+        /// </summary>
         private void Ping(IPipeServiceCallback callback)
         {
             try

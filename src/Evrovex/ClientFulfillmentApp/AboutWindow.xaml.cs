@@ -5,8 +5,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Interop;
-using Torritix.Evrovex.Core;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.Core;
+using Torritix.NamedPipe;
 using log4net;
 
 namespace Torritix.Evrovex.ClientFulfillmentApp
@@ -40,19 +40,19 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
         {
             LocalizeStrings();
 
-            BannerText.Text = Torritix.Evrovex.Core.k.AppDisplayName;
+            BannerText.Text = Torritix.Core.k.AppDisplayName;
         }
 
         private void LocalizeStrings()
         {
-            this.CloseButton.Content = Torritix.Evrovex.Core.Localization.Strings.ButtonTextClose;
+            this.CloseButton.Content = Torritix.Core.Localization.Strings.ButtonTextClose;
 
             // This is the version of the executing client assembly, not of the service.
             VersionTextBox.Text = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             // This appends, so any text already in the block stays above, with a blank line
             // between.
             AboutTextBlock.Text +=
-                System.Environment.NewLine + System.Environment.NewLine + Torritix.Evrovex.Core.Localization.Strings.TextApacheNotice;
+                System.Environment.NewLine + System.Environment.NewLine + Torritix.Core.Localization.Strings.TextApacheNotice;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

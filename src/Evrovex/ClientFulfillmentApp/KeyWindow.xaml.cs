@@ -4,8 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
-using Torritix.Evrovex.Core;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.Core;
+using Torritix.NamedPipe;
 
 namespace Torritix.Evrovex.ClientFulfillmentApp
 {
@@ -39,7 +39,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
             // Loaded.
             EntitlementIcon.Source = new BitmapImage(new Uri(Ent.IconUrl, UriKind.RelativeOrAbsolute));
 
-            CloseButton.Content = Torritix.Evrovex.Core.Localization.Strings.ButtonTextClose;
+            CloseButton.Content = Torritix.Core.Localization.Strings.ButtonTextClose;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

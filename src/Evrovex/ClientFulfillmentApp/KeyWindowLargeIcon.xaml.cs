@@ -4,8 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
-using Torritix.Evrovex.Core;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.Core;
+using Torritix.NamedPipe;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
 using log4net;
 
@@ -48,7 +48,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
             // here.
             EntitlementIconLarge.Source = new BitmapImage(new Uri(Ent.LargeIconUrl, UriKind.RelativeOrAbsolute));
 
-            CloseButton.Content = Torritix.Evrovex.Core.Localization.Strings.ButtonTextClose;
+            CloseButton.Content = Torritix.Core.Localization.Strings.ButtonTextClose;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

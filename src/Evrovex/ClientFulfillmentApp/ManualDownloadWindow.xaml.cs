@@ -4,9 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
-using Torritix.Evrovex.Core;
-using Torritix.Evrovex.Core.Localization;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.Core;
+using Torritix.Core.Localization;
+using Torritix.NamedPipe;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
 using log4net;
 
@@ -17,7 +17,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
     /// </summary>
     public partial class ManualDownloadWindow : Window
     {
-        private static readonly ILog sLog = Torritix.Evrovex.Core.Logging.GetClientLogger();
+        private static readonly ILog sLog = Torritix.Core.Logging.GetClientLogger();
         /// <summary>
         /// This must be set before the window is shown. Window_Loaded dereferences it without a
         /// null check.
@@ -32,7 +32,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
             if (Thread.CurrentThread.CurrentUICulture.TextInfo.IsRightToLeft)
                 FlowDirection = System.Windows.FlowDirection.RightToLeft;
 
-            Title = Torritix.Evrovex.Core.k.AppDisplayName;
+            Title = Torritix.Core.k.AppDisplayName;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -7,9 +7,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Threading;
 using System.IO;
-using Torritix.Evrovex.Core;
-using Torritix.Evrovex.Core.Localization;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.Core;
+using Torritix.Core.Localization;
+using Torritix.NamedPipe;
 using log4net;
 using System.Collections.Generic;
 using System.Windows.Controls;
@@ -25,7 +25,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
     using System.Windows.Ink;
     using System.Windows.Input;
     using System.Windows.Media.Animation;
-    using Torritix.Evrovex.NamedPipe;
+    using Torritix.NamedPipe;
     using System.Collections.Generic;
     
     
@@ -85,7 +85,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
         public WelcomeWindow() {
             // This is the default, so a close that bypasses the buttons, such as the title bar or
             // a session end, reports a postponement.
-            this.UserChoice = UserDownloadChoice.NotifyPostponed;
+            this.UserChoice = UserDownloadChoice.UserUndecided;
             // This runs synchronously before the window is built and blocks until the test file is
             // read or the request fails. OnWindowLoaded needs the resulting speed for its
             // estimates.
@@ -103,13 +103,13 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
         private void OnWindowLoaded(object sender, RoutedEventArgs e) {
             LocalizeStrings();
             
-            // Every row starts checked. Anything not in the CanBeEnabled state is flagged as
+            // Every row starts checked. Anything not in the Ready state is flagged as
             // preloaded and shows the Downloaded text instead of a time.
             List<Entitlement> EntitlementSList = new List<Entitlement>();
             string DLTimeT;
             foreach (EntitlementUiWrapper entitlement in EntitlementList) {
                 DLTimeT = DownloadTimeEstimate(entitlement);
-                EntitlementSList.Add(new Entitlement(entitlement.Description, true, entitlement.ID, entitlement.TotalPackageBytes, entitlement.State != EntitlementUiState.CanBeEnabled, DLTimeT));                              
+                EntitlementSList.Add(new Entitlement(entitlement.Description, true, entitlement.ID, entitlement.TotalPackageBytes, entitlement.State != EntitlementUiState.Ready, DLTimeT));                              
             }
             
             // The checkboxes bind TwoWay into these Entitlement instances.
@@ -141,9 +141,9 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
                     sLog.Info("Closing connection to service");
                     PipeServiceClient.CloseConnection();
                     // DialogResult can be set only on a window shown with ShowDialog. False
-                    // together with NotifyPostponed matches the Postpone button.
+                    // together with UserUndecided matches the Postpone button.
                     DialogResult = false;
-                    UserChoice = UserDownloadChoice.NotifyPostponed;
+                    UserChoice = UserDownloadChoice.UserUndecided;
                     Close();
                     break;
             }
@@ -233,7 +233,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
             // DialogResult is true only here. Postpone and Do not download both give false, so
             // callers tell those two apart by UserChoice.
             this.DialogResult = true;
-            this.UserChoice = UserDownloadChoice.Download;
+            this.UserChoice = UserDownloadChoice.UserAgreed;
             // One pair is built per row, mapping ID to checkbox state. Unchecked and preloaded
             // rows are sent as well, with their current Download flag.
             List<KeyValuePair<int, bool>> EntListKeyValuePair = new List<KeyValuePair<int, bool>>();
@@ -258,20 +258,20 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
 
         private void PostponeDownloadingButtonClick(object sender, RoutedEventArgs e) {
             this.DialogResult = false;
-            this.UserChoice = UserDownloadChoice.NotifyPostponed;
+            this.UserChoice = UserDownloadChoice.UserUndecided;
             this.Close();
         }
 
         private void DoNotDownloadButtonClick(object sender, RoutedEventArgs e) {
             this.DialogResult = false;
-            this.UserChoice = UserDownloadChoice.NotifyOptOut;
+            this.UserChoice = UserDownloadChoice.UserDoesNotWantDownload;
             this.Close();
         }
         
         
         private string DownloadTimeEstimate(EntitlementUiWrapper ent) {
-            // Rows not in the CanBeEnabled state get the Downloaded text instead of a time.
-            if (ent.State != EntitlementUiState.CanBeEnabled)
+            // Rows not in the Ready state get the Downloaded text instead of a time.
+            if (ent.State != EntitlementUiState.Ready)
                 return Strings.Downloaded;
             ulong size = ent.TotalPackageBytes * 8;
             // The quotient is in seconds. TimeSpan converts it to minutes, and Convert.ToInt16
