@@ -16,7 +16,7 @@ namespace Torritix.Tests
         {
             using (new StandIn(StandIn.NoPurchases))
             {
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + k.RegistryKey, k.ConfigKey.PipeServiceUrl, "net.tcp://127.0.0.1:" + StandIn.FreePort() + "/DeliveryService");
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + k.RegistryKey, k.ConfigKey.PipeServiceUrl, "net.tcp://127.0.0.1:" + StandIn.FreePorts(1)[0] + "/DeliveryService");
 
                 new PipeServiceClient();
 

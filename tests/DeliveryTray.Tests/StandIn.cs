@@ -44,8 +44,9 @@ namespace Torritix.Tests
                     savedSettings[name] = key.GetValue(name);
                     key.DeleteValue(name);
                 }
-                key.SetValue(k.ConfigKey.PipeServiceUrl, "net.tcp://127.0.0.1:" + FreePort() + "/DeliveryService");
-                key.SetValue(k.ConfigKey.DawsUrl, "http://127.0.0.1:" + FreePort() + "/daws/");
+                int[] ports = FreePorts(2);
+                key.SetValue(k.ConfigKey.PipeServiceUrl, "net.tcp://127.0.0.1:" + ports[0] + "/DeliveryService");
+                key.SetValue(k.ConfigKey.DawsUrl, "http://127.0.0.1:" + ports[1] + "/daws/");
             }
             File.WriteAllText(DataFile, data);
             Host = new DeliveryServiceHost(DataFile);
@@ -61,13 +62,21 @@ namespace Torritix.Tests
             client.Initialize();
         }
 
-        public static int FreePort()
+        /// <summary>
+        /// Loopback ports that were free and distinct a moment ago.
+        /// </summary>
+        public static int[] FreePorts(int count)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            var listeners = new List<TcpListener>();
+            for (int i = 0; i < count; i++)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                listeners.Add(listener);
+            }
+            int[] ports = listeners.ConvertAll(listener => ((IPEndPoint)listener.LocalEndpoint).Port).ToArray();
+            listeners.ForEach(listener => listener.Stop());
+            return ports;
         }
 
         public static void WaitFor(Func<bool> condition, string what)
