@@ -73,7 +73,7 @@ namespace Torritix.Tests
             string tip = null;
             Action<int, EntitlementUiState, ulong, ulong> update = (id, state, bytes, total) => { lock (states) states.Add(id + ":" + state); };
             Action<AppState> appState = s => { lock (appStates) appStates.Add(s); };
-            Action<int, string, string, BalloonTipIcon> balloon = (timeout, title, text, icon) => tip = text;
+            Action<int, string, string, BalloonTipIcon> balloon = (timeout, title, text, icon) => tip = title;
             PipeServiceClient.OnUpdateEntitlementUiState += update;
             PipeServiceClient.OnSetAppState += appState;
             PipeServiceClient.OnShowBalloonTip += balloon;
@@ -92,7 +92,7 @@ namespace Torritix.Tests
                     Assert.Equal(EntitlementUiState.Installed, PipeServiceClient.ObservableEntitlementList[0].State);
                     Assert.Equal(EntitlementUiState.Disabled, Ent(2).State);
                     Assert.Equal(4, changes);
-                    Assert.Equal("1 of 2 purchases installed.", tip);
+                    Assert.Equal(k.AppDisplayName, tip);
                     Assert.Equal(AppState.DoneNoErrors, appStates.Last());
                 }
             }

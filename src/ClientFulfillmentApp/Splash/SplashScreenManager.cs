@@ -36,6 +36,7 @@ namespace Torritix.ClientFulfillmentApp.Splash
                     shown.Set();
                     Dispatcher.Run();
                 });
+                thread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.IsBackground = true;
                 thread.Start();
@@ -75,18 +76,20 @@ namespace Torritix.ClientFulfillmentApp.Splash
 
             public void Dispose()
             {
-                if (disposed) return;
-                disposed = true;
                 Invoke(() =>
                 {
                     window.Close();
                     window.Dispatcher.InvokeShutdown();
                 });
+                disposed = true;
             }
 
+            /// <summary>
+            /// Runs the action on the splash thread; once disposed, does nothing.
+            /// </summary>
             private void Invoke(Action action)
             {
-                if (!disposed || action.Target == this)
+                if (!disposed)
                     window.Dispatcher.Invoke(action);
             }
         }
