@@ -66,6 +66,7 @@ namespace Torritix.ClientFulfillmentApp
             animation.KeyFrames.Add(new LinearDoubleKeyFrame(imageWidth, span));
 
             TranslateTransform transform = new TranslateTransform();
+            transform.BeginAnimation(TranslateTransform.XProperty, animation);
             drawingBrush.Transform = transform;
 
             context.Close();

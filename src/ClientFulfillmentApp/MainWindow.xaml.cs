@@ -46,6 +46,11 @@ namespace Torritix.ClientFulfillmentApp
 
 		private ToasterBalloonAllDone _mostRecentRebootToaster;
 
+		/// <summary>
+		/// Holds the exit timer set on close, so that it is not collected before it fires.
+		/// </summary>
+		private static Timer sAppKillerTimer;
+
 		private bool WaitingForUpdatedEntListToShowWelcomeScreen;
 
 		#endregion
@@ -370,7 +375,7 @@ namespace Torritix.ClientFulfillmentApp
 			{
 				if (ent.State == EntitlementUiState.Downloading ||
 					ent.State == EntitlementUiState.Installing ||
-					ent.State == EntitlementUiState.PersonalizingPaused ||
+					ent.State == EntitlementUiState.Personalizing ||
 					ent.State == EntitlementUiState.InstallingAgent 
 					) return true;
 			}
@@ -767,7 +772,12 @@ namespace Torritix.ClientFulfillmentApp
 						sc.ServiceName = k.WinSvcName;
 
 						// wait until Service has a Status of Running or 20 seconds elapse.
-						sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+						try { sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20)); }
+						catch (System.ServiceProcess.TimeoutException)
+						{
+							// Still not running after 20 seconds: go on to the status and connection
+							// checks below.
+						}
 
 						if (sc.Status == ServiceControllerStatus.Running)
 						{
@@ -1161,7 +1171,7 @@ namespace Torritix.ClientFulfillmentApp
 			sLog.Info("Setting app killer timer...");
 			// A one-shot timer fires 5 seconds after close. If the process is still alive by then,
 			// SelfDestruct forces exit code 0.
-			new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
+			sAppKillerTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
 		}
 
 		static void SelfDestruct(object obj)

@@ -9,6 +9,8 @@ namespace Torritix.ClientFulfillmentApp
 {
 	public partial class SplashScreenWindow : Window
 	{
+		private bool fadedOut;
+
 		public SplashScreenWindow()
 		{
 			this.InitializeComponent();
@@ -26,6 +28,9 @@ namespace Torritix.ClientFulfillmentApp
 
 		void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
+			// The first close waits for the fade-out, which closes the window again when it ends.
+			if (fadedOut) return;
+			e.Cancel = true;
 			DoFadeOut();
 		}
 
@@ -42,6 +47,7 @@ namespace Torritix.ClientFulfillmentApp
 		{
 			Storyboard sb = this.FindResource("FadeOutStoryboard") as Storyboard;
 			Storyboard.SetTarget(sb, this);
+			sb.Completed += (s, e) => { fadedOut = true; Close(); };
 			sb.Begin();
 		}
 	}

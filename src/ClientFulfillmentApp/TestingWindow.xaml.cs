@@ -12,7 +12,7 @@ namespace Torritix.ClientFulfillmentApp
         {
             InitializeComponent();
   
-            // Only the consent checkbox is filled in at startup; the service URL box starts empty.
+            // The consent checkbox and the service URL box are filled in from the settings.
             LoadPrefsIntoUI();
         }
 
@@ -30,6 +30,7 @@ namespace Torritix.ClientFulfillmentApp
             // Consent is stored as the string "1". Any other value, or a missing setting read as
             // "0", leaves the box unchecked.
             AgreedToStartDownloadingCheckbox.IsChecked = (RegistryHelper.GetSetting(k.ConfigKey.UserAgreedToStartDownloading, "0") == "1") ? true : false;
+            EntitlementServiceUrlTextBox.Text = RegistryHelper.GetSetting(k.ConfigKey.EntitlementServiceUrl, "");
         }
 
         void SavePrefsButtonTesting_Click(object sender, RoutedEventArgs e)
@@ -69,7 +70,7 @@ namespace Torritix.ClientFulfillmentApp
             object data = e.Data.GetData(DataFormats.FileDrop);
 
             TextBox tb = sender as TextBox;
-            if (tb != null)
+            if (tb != null && data != null)
             {
                 // Only the first path is used when several files are dropped.
                 tb.Text = string.Format("{0}", ((string[])data)[0]);
@@ -87,7 +88,7 @@ namespace Torritix.ClientFulfillmentApp
             object data = e.Data.GetData(DataFormats.FileDrop);
 
             TextBox tb = sender as TextBox;
-            if (tb != null)
+            if (tb != null && data != null)
             {
                 tb.Text = string.Format("{0}", ((string[])data)[0]);
             }

@@ -11,7 +11,7 @@ namespace Torritix.ClientFulfillmentApp
     public class TextBlockWithEnt : TextBlock
     {
         public static readonly DependencyProperty EntitlementProperty =
-            DependencyProperty.Register("Entitlement", typeof(EntitlementUiWrapper), typeof(TextBlock));
+            DependencyProperty.Register("Entitlement", typeof(EntitlementUiWrapper), typeof(TextBlockWithEnt));
 
         public EntitlementUiWrapper Entitlement
         {

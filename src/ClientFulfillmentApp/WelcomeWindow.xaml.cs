@@ -298,9 +298,8 @@ namespace Torritix.ClientFulfillmentApp
                 // that is 8,192 s, which rounds to 137 minutes.
                 ulong entSizeInBits = ent.TotalPackageBytes * 8;
                 float estimatedDownloadTimeInSeconds = entSizeInBits / downloadSpeedInBps;
-                // Convert.ToInt16 rounds to the nearest minute. It throws OverflowException above
-                // 32,767 minutes, before the 600-minute cap below is checked.
-                int estimatedDownloadTimeInMinutes = Convert.ToInt16(TimeSpan.FromSeconds(estimatedDownloadTimeInSeconds).TotalMinutes);
+                // Convert.ToInt32 rounds to the nearest minute.
+                int estimatedDownloadTimeInMinutes = Convert.ToInt32(TimeSpan.FromSeconds(estimatedDownloadTimeInSeconds).TotalMinutes);
 
                 // Do not display the time estimate if the estimate is more than 10 hours.
                 if (estimatedDownloadTimeInMinutes > howManyMinutesToDisplayAsIndefinite)

@@ -78,8 +78,8 @@ namespace Torritix.ClientFulfillmentApp.Splash
             {
                 Invoke(() =>
                 {
+                    window.Closed += (s, e) => window.Dispatcher.InvokeShutdown();
                     window.Close();
-                    window.Dispatcher.InvokeShutdown();
                 });
                 disposed = true;
             }

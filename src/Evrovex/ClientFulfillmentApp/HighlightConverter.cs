@@ -65,6 +65,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
             offsetTransition.KeyFrames.Add(new LinearDoubleKeyFrame(rectWidth, time));
 
             TranslateTransform tt = new TranslateTransform();
+            tt.BeginAnimation(TranslateTransform.XProperty, offsetTransition);
             drawingBrush.Transform = tt;
             // The group's content is only committed on Close, so this must come before the drawing
             // is assigned.

@@ -274,11 +274,11 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
             if (ent.State != EntitlementUiState.Ready)
                 return Strings.Downloaded;
             ulong size = ent.TotalPackageBytes * 8;
-            // The quotient is in seconds. TimeSpan converts it to minutes, and Convert.ToInt16
+            // The quotient is in seconds. TimeSpan converts it to minutes, and Convert.ToInt32
             // rounds to the nearest whole minute. For example, 524,288,000 bytes at 1,048,576 bps
             // is 4,000 s, or 66.67 min, shown as 67.
             float minutes = (float)size / this.downloadSpeedInBps;
-            int dlTime = Convert.ToInt16(TimeSpan.FromSeconds((double)minutes).TotalMinutes);
+            int dlTime = Convert.ToInt32(TimeSpan.FromSeconds((double)minutes).TotalMinutes);
             // Anything above 600 minutes shows Unknown, and anything below 5 shows "<" followed by
             // the 5-minute text.
             if (dlTime > 600)
