@@ -29,7 +29,7 @@ namespace Torritix.ClientFulfillmentApp
         {
             // Consent is stored as the string "1". Any other value, or a missing setting read as
             // "0", leaves the box unchecked.
-            AgreedToStartDownloadingCheckbox.IsChecked = (RegistryHelper.GetSetting(k.ConfigKey.UserAgreedToStartDownloading, "0") == "1") ? true : false;
+            AgreedToStartDownloadingCheckbox.IsChecked = RegistryHelper.GetSetting(k.ConfigKey.UserAgreedToStartDownloading, "0") == "1";
             EntitlementServiceUrlTextBox.Text = RegistryHelper.GetSetting(k.ConfigKey.EntitlementServiceUrl, "");
         }
 
@@ -73,7 +73,7 @@ namespace Torritix.ClientFulfillmentApp
             if (tb != null && data != null)
             {
                 // Only the first path is used when several files are dropped.
-                tb.Text = string.Format("{0}", ((string[])data)[0]);
+                tb.Text = ((string[])data)[0];
             }
         }
 
@@ -90,7 +90,7 @@ namespace Torritix.ClientFulfillmentApp
             TextBox tb = sender as TextBox;
             if (tb != null && data != null)
             {
-                tb.Text = string.Format("{0}", ((string[])data)[0]);
+                tb.Text = ((string[])data)[0];
             }
         }
 
