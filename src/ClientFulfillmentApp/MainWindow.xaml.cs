@@ -569,9 +569,9 @@ namespace Torritix.ClientFulfillmentApp
 		private Timer _rebootReminderTimer;
 		private void SetRebootReminder()
 		{
-			// A period of -1 makes the timer fire once, 24 hours after "later" is clicked. The
+			// An infinite period makes the timer fire once, 24 hours after "later" is clicked. The
 			// callback runs on a thread-pool thread, not the UI thread.
-			_rebootReminderTimer = new Timer(PopupRebootRequest, null, _rebootRequestInterval, -1);
+			_rebootReminderTimer = new Timer(PopupRebootRequest, null, _rebootRequestInterval, Timeout.Infinite);
 		}
 
 		private void PopupRebootRequest(object obj)
@@ -643,10 +643,10 @@ namespace Torritix.ClientFulfillmentApp
 		private void icwLink_Click(object sender, RoutedEventArgs e)
 		{
 			// New shell allows network config to happen without a reboot, new method launches it.
-			const string faq7348URL = @"C:\Windows\system32\control.exe";
+			const string controlPanelExe = @"C:\Windows\system32\control.exe";
 			try
 			{
-				Process.Start(faq7348URL, "/name Microsoft.NetworkAndSharingCenter");
+				Process.Start(controlPanelExe, "/name Microsoft.NetworkAndSharingCenter");
 			}
 			catch (Exception ex)
 			{
@@ -1171,7 +1171,7 @@ namespace Torritix.ClientFulfillmentApp
 			sLog.Info("Setting app killer timer...");
 			// A one-shot timer fires 5 seconds after close. If the process is still alive by then,
 			// SelfDestruct forces exit code 0.
-			sAppKillerTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
+			sAppKillerTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), Timeout.InfiniteTimeSpan);
 		}
 
 		static void SelfDestruct(object obj)
