@@ -78,14 +78,14 @@ namespace Torritix.ClientFulfillmentApp
                 if (_tn.IsMetroUIVisible() || _tn.IsMetroAppVisible())
                 {
                     sLog.Info("Displaying notification toast.");
-                    string[] toltipMessage = { Torritix.Core.Localization.Strings.ApplicationName, Torritix.Core.Localization.Strings.BannerTextEULA };
+                    string[] toastMessage = { Torritix.Core.Localization.Strings.ApplicationName, Torritix.Core.Localization.Strings.BannerTextEULA };
                     if (CyberelUtils.IsCyberel)
                     {
-                        _tn.SendToast(toltipMessage, "Cyberel Digital Delivery.lnk");
+                        _tn.SendToast(toastMessage, "Cyberel Digital Delivery.lnk");
                     }
                     else
                     {
-                        _tn.SendToast(toltipMessage, "Torritix Digital Delivery.lnk");
+                        _tn.SendToast(toastMessage, "Torritix Digital Delivery.lnk");
                     }
                 }
             }
@@ -232,16 +232,15 @@ namespace Torritix.ClientFulfillmentApp
                 AdditionalData1 = entitlementIDs
             });
 
-            IList<KeyValuePair<int, bool>> list = entitlementsToEnable;
             if (UseAsynchronousEnableEntitlementCall)
             {
                 sLog.Info("Enabling entitlements asynchronously.");
-                PipeServiceClient.EnableEntitlementsAsync(list);
+                PipeServiceClient.EnableEntitlementsAsync(entitlementsToEnable);
             }
             else
             {
                 sLog.Info("Enabling entitlements.");
-                PipeServiceClient.EnableEntitlements(list); 
+                PipeServiceClient.EnableEntitlements(entitlementsToEnable); 
             }
 
             //  Sleep so that the app doesn't close before it has a chance to send

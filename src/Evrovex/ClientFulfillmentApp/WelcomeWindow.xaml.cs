@@ -105,16 +105,16 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
             
             // Every row starts checked. Anything not in the Ready state is flagged as
             // preloaded and shows the Downloaded text instead of a time.
-            List<Entitlement> EntitlementSList = new List<Entitlement>();
-            string DLTimeT;
+            List<Entitlement> entitlements = new List<Entitlement>();
+            string downloadTime;
             foreach (EntitlementUiWrapper entitlement in EntitlementList) {
-                DLTimeT = DownloadTimeEstimate(entitlement);
-                EntitlementSList.Add(new Entitlement(entitlement.Description, true, entitlement.ID, entitlement.TotalPackageBytes, entitlement.State != EntitlementUiState.Ready, DLTimeT));                              
+                downloadTime = DownloadTimeEstimate(entitlement);
+                entitlements.Add(new Entitlement(entitlement.Description, true, entitlement.ID, entitlement.TotalPackageBytes, entitlement.State != EntitlementUiState.Ready, downloadTime));                              
             }
             
             // The checkboxes bind TwoWay into these Entitlement instances.
             // StartDownloadingButtonClick later reads them back from Items.
-            this.EntitlementListView.ItemsSource = EntitlementSList;
+            this.EntitlementListView.ItemsSource = entitlements;
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
                 } while (bytesRead > 0);
                 
                 s.Stop();
-                float elapsedSeconds = (float)s.ElapsedMilliseconds / 1000.0f;
+                float elapsedSeconds = s.ElapsedMilliseconds / 1000.0f;
                 // The result is in bits per second. For example, 2,097,152 bytes in 4 s gives
                 // 2,097,152 × 8 / 4 = 4,194,304 bps, which is logged as 4.00 mbps after dividing
                 // by 1024 twice.
@@ -236,19 +236,18 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
             this.UserChoice = UserDownloadChoice.UserAgreed;
             // One pair is built per row, mapping ID to checkbox state. Unchecked and preloaded
             // rows are sent as well, with their current Download flag.
-            List<KeyValuePair<int, bool>> EntListKeyValuePair = new List<KeyValuePair<int, bool>>();
+            List<KeyValuePair<int, bool>> entitlementsToEnable = new List<KeyValuePair<int, bool>>();
             foreach (Entitlement entitlement in this.EntitlementListView.Items) {
-                EntListKeyValuePair.Add(new KeyValuePair<int, bool>(entitlement.ID, entitlement.Download));
+                entitlementsToEnable.Add(new KeyValuePair<int, bool>(entitlement.ID, entitlement.Download));
                 
             }           
-            IList<KeyValuePair<int, bool>> entitlementList = (IList<KeyValuePair<int, bool>>)EntListKeyValuePair; 
 
             if (UseAsynchronousEnableEntitlementCall) {
                 sLog.Info("Enabling entitlements asynchronously.");
-                PipeServiceClient.EnableEntitlementsAsync(entitlementList);
+                PipeServiceClient.EnableEntitlementsAsync(entitlementsToEnable);
             } else {
                 sLog.Info("Enabling entitlements.");
-                PipeServiceClient.EnableEntitlements(entitlementList);
+                PipeServiceClient.EnableEntitlements(entitlementsToEnable);
             }
             sLog.Info("Sleeping for 150ms before closing...");
             System.Threading.Thread.Sleep(150);
@@ -273,12 +272,12 @@ namespace Torritix.Evrovex.ClientFulfillmentApp {
             // Rows not in the Ready state get the Downloaded text instead of a time.
             if (ent.State != EntitlementUiState.Ready)
                 return Strings.Downloaded;
-            ulong size = ent.TotalPackageBytes * 8;
+            ulong sizeInBits = ent.TotalPackageBytes * 8;
             // The quotient is in seconds. TimeSpan converts it to minutes, and Convert.ToInt32
             // rounds to the nearest whole minute. For example, 524,288,000 bytes at 1,048,576 bps
             // is 4,000 s, or 66.67 min, shown as 67.
-            float minutes = (float)size / this.downloadSpeedInBps;
-            int dlTime = Convert.ToInt32(TimeSpan.FromSeconds((double)minutes).TotalMinutes);
+            float seconds = sizeInBits / this.downloadSpeedInBps;
+            int dlTime = Convert.ToInt32(TimeSpan.FromSeconds(seconds).TotalMinutes);
             // Anything above 600 minutes shows Unknown, and anything below 5 shows "<" followed by
             // the 5-minute text.
             if (dlTime > 600)
