@@ -84,7 +84,7 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
                             // the warning.
                             splashScreen.Dispose();
                             Log.Error("The pipe service could not make a connection; closing application.");
-                            var dialogResult = DisappearingMessageBox.Show(
+                            DisappearingMessageBox.Show(
                                                         Localization.Strings.MessageNoConnection, 
                                                         Localization.Strings.ApplicationName, 
                                                         MessageBoxButtons.OK, 
@@ -102,20 +102,19 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
                         splashScreen.Progress = 3;
 
                         // check to see if the service has called GetAllUserDownloads() yet
-                        int maxSeconds = 0;
+                        int attempts = 0;
                         // The loop checks up to 30 times, every 2000 ms: 30 × 2 s = 60 s, which
                         // matches the log text. The sleep comes before the check, so even a list
-                        // that is already present costs 2 s. maxSeconds counts attempts, not
-                        // seconds.
+                        // that is already present costs 2 s.
                         while (true)
                         {
-                            maxSeconds++;
+                            attempts++;
                             Thread.Sleep(2000);
 
                             if (NamedPipe.PipeServiceClient.EntitlementList != null)
                                 break;
 
-                            if (maxSeconds == 30)
+                            if (attempts == 30)
                             {
                                 Log.Error("The tray app waited 60 seconds and did not get the entitlement list from the windows service; closing application");
                                 return;
@@ -125,9 +124,9 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
                         // The setting is a number stored as text, with "0" as its default. A value
                         // that is not an integer makes int.Parse throw, which ends in the crash
                         // handler below.
-                        string digitalDeliveryLastPostponeDetect = NamedPipe.PipeServiceClient.GetAppSetting("UserAgreedToStartDownloading", "0");
+                        string userAgreedToStartDownloading = NamedPipe.PipeServiceClient.GetAppSetting("UserAgreedToStartDownloading", "0");
 
-                        userChoice = EnumHelper.FromValue((int.Parse(digitalDeliveryLastPostponeDetect)), UserDownloadChoice.UserDoNotWantDownload);
+                        userChoice = EnumHelper.FromValue((int.Parse(userAgreedToStartDownloading)), UserDownloadChoice.UserDoNotWantDownload);
 
                         // if there is nothing to download, mark the userChoice as WillTakeAction and
                         // go launch the main window -- it'll take care of this stuff on the next round.
@@ -142,16 +141,15 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
                         {
                             // sets userChoice to the user selection.
                             var welcomeWindow = new WelcomeWindow { EntitlementList = NamedPipe.PipeServiceClient.EntitlementList };
-                            System.Windows.Window dlg = welcomeWindow;
 
                             splashScreen.Progress = 4;
                             // must call the Dispose method directly because otherwise, the main window causes the splash screen to show again.
                             splashScreen.Dispose();
                             // ShowDialog blocks until the window closes, so UserChoice is read
                             // only after the user has answered.
-                            dlg.ShowDialog();
+                            welcomeWindow.ShowDialog();
 
-                            dlg.Close();
+                            welcomeWindow.Close();
 
                             userChoice = welcomeWindow.UserChoice;
                             // The new choice is passed to the service client before any branch
@@ -266,11 +264,10 @@ namespace Torritix.Evrovex.ClientFulfillmentApp
             {
                 // sets userChoice to the user selection.
                 var welcomeWindow = new WelcomeWindow { EntitlementList = entitlementList };
-                System.Windows.Window dlg = welcomeWindow;
 
-                dlg.ShowDialog();
+                welcomeWindow.ShowDialog();
 
-                dlg.Close();
+                welcomeWindow.Close();
 
                 userChoice = welcomeWindow.UserChoice;
                 NamedPipe.PipeServiceClient.SetUserDownloadChoice(userChoice);
